@@ -24,11 +24,11 @@ class Setup {
  /// process's current directory cannot be renamed.
  /// </summary>
  static void LeaveProgramDirectory(string target){
-  string programDirectory=Path.GetFullPath(target).TrimEnd('\\');
-  string currentDirectory=Path.GetFullPath(Environment.CurrentDirectory).TrimEnd('\\');
-  // The appended backslash keeps a sibling such as "Program2" from matching. From
+  string programDirectory=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
+  string currentDirectory=Path.GetFullPath(Environment.CurrentDirectory).TrimEnd(Path.DirectorySeparatorChar);
+  // The appended separator keeps a sibling such as "Program2" from matching. From
   // "...\Program\app", the current directory becomes the parent of "Program".
-  if(currentDirectory.Equals(programDirectory,StringComparison.OrdinalIgnoreCase)||currentDirectory.StartsWith(programDirectory+"\\",StringComparison.OrdinalIgnoreCase))Environment.CurrentDirectory=Path.GetDirectoryName(programDirectory);
+  if(currentDirectory.Equals(programDirectory,StringComparison.OrdinalIgnoreCase)||currentDirectory.StartsWith(programDirectory+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))Environment.CurrentDirectory=Path.GetDirectoryName(programDirectory);
  }
  /// <summary>
  /// Holds the form controls that InstallClick reads and updates; Main creates them.
@@ -73,12 +73,12 @@ class Setup {
  /// are hashed. A key that resolves outside the folder, such as "..\x", is rejected, and a listed
  /// file that is missing makes OpenRead throw.
  /// </summary>
- static void Verify(string directory){string root=Path.GetFullPath(directory).TrimEnd('\\')+"\\";Dictionary<string,string> manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(File.ReadAllText(Path.Combine(root,"manifest.json")));using(SHA256 sha=SHA256.Create())foreach(var item in manifest){string file=Path.GetFullPath(Path.Combine(root,item.Key));if(!file.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new Exception("安装清单路径不合法。");using(FileStream stream=File.OpenRead(file))if(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant()!=item.Value)throw new Exception("安装文件校验失败："+item.Key);}}
+ static void Verify(string directory){string root=Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;Dictionary<string,string> manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(File.ReadAllText(Path.Combine(root,"manifest.json")));using(SHA256 sha=SHA256.Create())foreach(var item in manifest){string file=Path.GetFullPath(Path.Combine(root,item.Key));if(!file.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new Exception("安装清单路径不合法。");using(FileStream stream=File.OpenRead(file))if(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant()!=item.Value)throw new Exception("安装文件校验失败："+item.Key);}}
  /// <summary>
  /// The stage and backup folders get random names inside the same parent, so each Directory.Move
  /// below is a rename within one volume.
  /// </summary>
- static void InstallDirectory(string target){string targetFull=Path.GetFullPath(target);string parent=Path.GetDirectoryName(targetFull);string parentFull=parent.TrimEnd('\\')+"\\";if(Path.GetFileName(targetFull)!="Program")throw new Exception("安装目录不正确。");string stage=Path.GetFullPath(Path.Combine(parent,"Program.new-"+Guid.NewGuid().ToString("N")));string backup=Path.GetFullPath(Path.Combine(parent,"Program.backup-"+Guid.NewGuid().ToString("N")));if(!targetFull.StartsWith(parentFull,StringComparison.OrdinalIgnoreCase)||!stage.StartsWith(parentFull,StringComparison.OrdinalIgnoreCase)||!backup.StartsWith(parentFull,StringComparison.OrdinalIgnoreCase))throw new Exception("安装路径检查失败。");LeaveProgramDirectory(targetFull);
+ static void InstallDirectory(string target){string targetFull=Path.GetFullPath(target);string parent=Path.GetDirectoryName(targetFull);string parentFull=parent.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;if(Path.GetFileName(targetFull)!="Program")throw new Exception("安装目录不正确。");string stage=Path.GetFullPath(Path.Combine(parent,"Program.new-"+Guid.NewGuid().ToString("N")));string backup=Path.GetFullPath(Path.Combine(parent,"Program.backup-"+Guid.NewGuid().ToString("N")));if(!targetFull.StartsWith(parentFull,StringComparison.OrdinalIgnoreCase)||!stage.StartsWith(parentFull,StringComparison.OrdinalIgnoreCase)||!backup.StartsWith(parentFull,StringComparison.OrdinalIgnoreCase))throw new Exception("安装路径检查失败。");LeaveProgramDirectory(targetFull);
    // The downgrade check compares all four version parts, so reinstalling the same version is
    // allowed. Everything is extracted and verified before the existing folder is touched. If the
    // swap fails after the old folder was moved and the target is absent, the backup is moved back;
@@ -89,7 +89,7 @@ class Setup {
  /// Entries whose full path leaves the target root are rejected. An entry with an empty Name is a
  /// directory entry, so only a folder is created for it. File.Create overwrites any existing file.
  /// </summary>
- static void Extract(string target){Directory.CreateDirectory(target);string targetRoot=Path.GetFullPath(target).TrimEnd('\\')+"\\";using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))using(ZipArchive archive=new ZipArchive(stream,ZipArchiveMode.Read))foreach(ZipArchiveEntry entry in archive.Entries){string outputPath=Path.GetFullPath(Path.Combine(targetRoot,entry.FullName));if(!outputPath.StartsWith(targetRoot,StringComparison.OrdinalIgnoreCase))throw new Exception("安装包路径不合法。");if(entry.Name.Length==0){Directory.CreateDirectory(outputPath);continue;}Directory.CreateDirectory(Path.GetDirectoryName(outputPath));using(Stream input=entry.Open(),output=File.Create(outputPath))input.CopyTo(output);}}
+ static void Extract(string target){Directory.CreateDirectory(target);string targetRoot=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))using(ZipArchive archive=new ZipArchive(stream,ZipArchiveMode.Read))foreach(ZipArchiveEntry entry in archive.Entries){string outputPath=Path.GetFullPath(Path.Combine(targetRoot,entry.FullName));if(!outputPath.StartsWith(targetRoot,StringComparison.OrdinalIgnoreCase))throw new Exception("安装包路径不合法。");if(entry.Name.Length==0){Directory.CreateDirectory(outputPath);continue;}Directory.CreateDirectory(Path.GetDirectoryName(outputPath));using(Stream input=entry.Open(),output=File.Create(outputPath))input.CopyTo(output);}}
  /// <summary>
  /// The Create option makes the desktop folder if it does not exist; an empty or relative result
  /// stops the install before anything is changed.
@@ -100,7 +100,7 @@ class Setup {
  /// It builds the .lnk through the WScript.Shell COM object and confirms the file exists after
  /// Save. Both COM objects are released in the finally block, even when Save fails.
  /// </summary>
- static void Shortcut(string directory,string program){Directory.CreateDirectory(directory);string target=Path.Combine(program,"旺店黑盒.exe"),icon=Path.Combine(program,"app","app.ico");if(!File.Exists(target)||!File.Exists(icon))throw new Exception("程序文件不完整，无法创建快捷方式，请重新安装。");Type t=Type.GetTypeFromProgID("WScript.Shell");dynamic shell=Activator.CreateInstance(t),link=shell.CreateShortcut(Path.Combine(directory,"旺店黑盒.lnk"));try{link.TargetPath=target;link.WorkingDirectory=program;link.Arguments="";link.IconLocation=icon;link.Description="旺店黑盒 · 拼多多评价回复助手";link.Save();if(!File.Exists(Path.Combine(directory,"旺店黑盒.lnk")))throw new Exception("桌面快捷方式创建未完成，请重试安装。");}finally{if(Marshal.IsComObject(link))Marshal.FinalReleaseComObject(link);if(Marshal.IsComObject(shell))Marshal.FinalReleaseComObject(shell);}}
+ static void Shortcut(string directory,string program){Directory.CreateDirectory(directory);string target=Path.Combine(program,"旺店黑盒.exe"),icon=Path.Combine(program,"app","app.ico");if(!File.Exists(target)||!File.Exists(icon))throw new Exception("程序文件不完整，无法创建快捷方式，请重新安装。");Type t=Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell");dynamic shell=Activator.CreateInstance(t),link=shell.CreateShortcut(Path.Combine(directory,"旺店黑盒.lnk"));try{link.TargetPath=target;link.WorkingDirectory=program;link.Arguments="";link.IconLocation=icon;link.Description="旺店黑盒 · 拼多多评价回复助手";link.Save();if(!File.Exists(Path.Combine(directory,"旺店黑盒.lnk")))throw new Exception("桌面快捷方式创建未完成，请重试安装。");}finally{if(Marshal.IsComObject(link))Marshal.FinalReleaseComObject(link);if(Marshal.IsComObject(shell))Marshal.FinalReleaseComObject(shell);}}
  /// <summary>
  /// The "--extract" mode returns exit code 0 or 1, skips hash checks and shows no UI. STAThread is
  /// required for Windows Forms and for the COM shell used by Shortcut.
