@@ -11,7 +11,9 @@ using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 public class DesktopHostTests {
+  static readonly ConstructorInfo Constructor = typeof(DesktopHost).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
 
+  static object Field(DesktopHost host, string name) { return typeof(DesktopHost).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host); }
 
   [Fact]
   public void TheHostShowsThePanelAndClosesWhenItsParentIsGone() {
@@ -29,14 +31,32 @@ public class DesktopHostTests {
     }
   }
 
+  [Fact]
+  public void ThePanelKeepsToItsRootPageAndEachPanelNavigationResetsTheMarketplace() {
+    string data = Run.TemporaryFolder();
+    var host = (DesktopHost)Constructor.Invoke(new object[] { new Uri("http://127.0.0.1:8080/"), data, Process.GetCurrentProcess().Id });
+    try {
+      host.Show();
+      typeof(DesktopHost).GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host, new object[] { host, EventArgs.Empty });
+      var shell = (WebView2)Field(host, "shell");
+      ((MarketplaceBrowser)Field(host, "marketplace")).Receive("{\"type\":\"marketplace:open\",\"owner\":\"" + MarketplaceBrowserTests.Owner + "\",\"platform\":\"pdd\",\"bounds\":{\"x\":10,\"y\":20,\"width\":300,\"height\":200}}");
+      WebView2 marketplace = host.Controls.OfType<WebView2>().Single(view => view != shell);
+      shell.CoreWebView2.Navigate("http://127.0.0.1:8080/panel");
+      Assert.Equal(new Uri("http://127.0.0.1:8080/"), shell.Source);
+      Assert.False(marketplace.IsDisposed);
+      shell.CoreWebView2.Navigate("http://127.0.0.1:8080/?tab=2");
+      Assert.Equal(new Uri("http://127.0.0.1:8080/?tab=2"), shell.Source);
+      Assert.True(marketplace.IsDisposed);
+    } finally { host.Dispose(); }
+  }
+
   [Theory]
   [InlineData("https://127.0.0.1/")]
   [InlineData("http://localhost/")]
   [InlineData("http://user@127.0.0.1/")]
   [InlineData("http://127.0.0.1/panel")]
   public void TheHostRefusesAPanelAddressThatIsNotTheLoopbackRoot(string address) {
-    ConstructorInfo constructor = typeof(DesktopHost).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
-    var error = Assert.Throws<TargetInvocationException>(() => constructor.Invoke(new object[] { new Uri(address), Run.TemporaryFolder(), 1 }));
+    var error = Assert.Throws<TargetInvocationException>(() => Constructor.Invoke(new object[] { new Uri(address), Run.TemporaryFolder(), 1 }));
     Assert.Equal("软件服务地址无效。", error.InnerException.Message);
   }
 
@@ -70,7 +90,7 @@ public class DesktopHostTests {
 // The marketplace browsers on a window as DesktopHost joins them; answers to the panel are read
 // from standard output, where the panel's view writes them here.
 public class MarketplaceBrowserTests : IDisposable {
-  const string Owner = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+  internal const string Owner = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
   readonly string data = Run.TemporaryFolder();
   readonly Form window = new Form { ClientSize = new Size(800, 600) };
   readonly WebView2 shell = new WebView2 { Dock = DockStyle.Fill };

@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 
+// The window tests share Windows Forms and standard output, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // Runs a built program of this project beside the tests, as its caller starts it.
 static class Run {
   internal static string Path(string file) { return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file); }
