@@ -39,7 +39,7 @@ public class DesktopHostTests {
       host.Show();
       typeof(DesktopHost).GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host, new object[] { host, EventArgs.Empty });
       var shell = (WebView2)Field(host, "shell");
-      ((MarketplaceBrowser)Field(host, "marketplace")).Receive("{\"type\":\"marketplace:open\",\"owner\":\"" + MarketplaceBrowserTests.Owner + "\",\"platform\":\"pdd\",\"bounds\":{\"x\":10,\"y\":20,\"width\":300,\"height\":200}}");
+      ((MarketplaceBrowser)Field(host, "marketplace")).Receive(MarketplaceBrowserTests.Open(MarketplaceBrowserTests.Owner, "pdd"));
       WebView2 marketplace = host.Controls.OfType<WebView2>().Single(view => view != shell);
       shell.CoreWebView2.Navigate("http://127.0.0.1:8080/panel");
       Assert.Equal(new Uri("http://127.0.0.1:8080/"), shell.Source);
@@ -115,7 +115,7 @@ public class MarketplaceBrowserTests : IDisposable {
     return answers.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => json.Deserialize<Dictionary<string, object>>(line)).ToList();
   }
 
-  static string Open(string owner, string platform) {
+  internal static string Open(string owner, string platform) {
     return "{\"type\":\"marketplace:open\",\"owner\":\"" + owner + "\",\"platform\":\"" + platform + "\",\"bounds\":{\"x\":10,\"y\":20,\"width\":300,\"height\":200}}";
   }
 

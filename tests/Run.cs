@@ -16,13 +16,9 @@ static class Run {
     return folder;
   }
 
-  internal static Process Start(string program, string arguments) {
-    var start = new ProcessStartInfo(Path(program), arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
-    return Process.Start(start);
-  }
-
   internal static int Program(string program, string arguments, string input, out string output, out string error) {
-    using (Process process = Start(program, arguments)) {
+    var start = new ProcessStartInfo(Path(program), arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+    using (Process process = Process.Start(start)) {
       byte[] bytes = new UTF8Encoding(false).GetBytes(input);
       process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
       process.StandardInput.Close();
