@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 public class SetupTests {
@@ -27,6 +29,10 @@ public class SetupTests {
     string target = Path.Combine(folder, "Program");
     Call("InstallDirectory", target);
     File.WriteAllText(Path.Combine(target, "old"), "");
+    // An immutable folder can't be renamed, even by root: access denied, as for a file held open on
+    // Windows. The install waits until it is let go.
+    Process.Start("chattr", "+i \"" + target + "\"").WaitForExit();
+    new Thread(() => { Thread.Sleep(1000); Process.Start("chattr", "-i \"" + target + "\"").WaitForExit(); }).Start();
     Call("InstallDirectory", target);
     Call("Verify", target);
     Assert.False(File.Exists(Path.Combine(target, "old")));

@@ -51,12 +51,13 @@ class Setup {
  /// Keeps the low 16 bits of the HRESULT as the Win32 code: 32 is a sharing violation, 33 a lock
  /// violation and 5 access denied.
  /// </summary>
- static bool IsRetryableMoveError(IOException error){int code=Marshal.GetHRForException(error)&65535;return code==32||code==33||code==5;}
+ static bool IsRetryableMoveError(Exception error){int code=Marshal.GetHRForException(error)&65535;return code==32||code==33||code==5;}
  /// <summary>
- /// Retries every 250 ms until 15 seconds have passed. Any non-retryable IOException, or any other
- /// exception, goes straight to the caller.
+ /// Retries every 250 ms until 15 seconds have passed. Access denied comes as an
+ /// UnauthorizedAccessException, not an IOException, so both are caught. Any non-retryable one, or
+ /// any other exception, goes straight to the caller.
  /// </summary>
- static void MoveWithRetry(string source,string destination,int timeoutMs=15000){Stopwatch stopwatch=Stopwatch.StartNew();while(true){try{Directory.Move(source,destination);return;}catch(IOException error){if(!IsRetryableMoveError(error))throw;if(stopwatch.ElapsedMilliseconds>=timeoutMs)throw new IOException("程序目录仍有进程占用或无法访问。请退出旺店黑盒和它打开的商家窗口，稍等后点击安装重试；如仍失败，请核对目录访问权限。账号、店铺和处理记录不会删除。",error);Progress("正在等待旧版释放文件…");Thread.Sleep(250);}}}
+ static void MoveWithRetry(string source,string destination,int timeoutMs=15000){Stopwatch stopwatch=Stopwatch.StartNew();while(true){try{Directory.Move(source,destination);return;}catch(Exception error) when(error is IOException||error is UnauthorizedAccessException){if(!IsRetryableMoveError(error))throw;if(stopwatch.ElapsedMilliseconds>=timeoutMs)throw new IOException("程序目录仍有进程占用或无法访问。请退出旺店黑盒和它打开的商家窗口，稍等后点击安装重试；如仍失败，请核对目录访问权限。账号、店铺和处理记录不会删除。",error);Progress("正在等待旧版释放文件…");Thread.Sleep(250);}}}
  /// <summary>
  /// An abandoned mutex means its previous owner exited without releasing it. Ownership still passes
  /// to this thread, so it counts as acquired.
