@@ -39,10 +39,10 @@ class CredentialStore {
         return 0;
       }
       if (input["action"] != "save") throw new Exception();
-      var json = new Dictionary<string, string> { { "username", input["username"] }, { "password", input["password"] } };
+      var credentials = new Dictionary<string, string> { { "username", input["username"] }, { "password", input["password"] } };
       // Writing to a temporary file first leaves any existing entry untouched if encryption or
       // writing fails.
-      File.WriteAllBytes(file + ".tmp", ProtectedData.Protect(Encoding.UTF8.GetBytes(serializer.Serialize(json)), entropy, DataProtectionScope.CurrentUser));
+      File.WriteAllBytes(file + ".tmp", ProtectedData.Protect(Encoding.UTF8.GetBytes(serializer.Serialize(credentials)), entropy, DataProtectionScope.CurrentUser));
       if (File.Exists(file)) File.Replace(file + ".tmp", file, null); else File.Move(file + ".tmp", file);
       Console.Write("{}");
       return 0;

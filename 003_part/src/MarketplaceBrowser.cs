@@ -300,9 +300,9 @@ internal sealed class MarketplaceBrowser : IDisposable {
         // The view is a child of the form, sitting beside the shell rather than inside it, which
         // is why Position adds the shell's offset.
         window.Controls.Add(tab.View);
-        CoreWebView2ControllerOptions profileName = environment.CreateCoreWebView2ControllerOptions();
-        profileName.ProfileName = tab.Policy.Key;
-        await tab.View.EnsureCoreWebView2Async(environment, profileName);
+        CoreWebView2ControllerOptions options = environment.CreateCoreWebView2ControllerOptions();
+        options.ProfileName = tab.Policy.Key;
+        await tab.View.EnsureCoreWebView2Async(environment, options);
         if (disposed || !ReferenceEquals(scope, current)) return;
         CoreWebView2 web = tab.View.CoreWebView2;
         web.Settings.AreDefaultContextMenusEnabled = false;
@@ -554,9 +554,9 @@ internal sealed class MarketplaceBrowser : IDisposable {
         Hide();
         active = null;
         selected = null;
-        Scope value = scope;
+        Scope previous = scope;
         scope = null;
-        if (value != null) foreach (BrowserTab tab in value.Tabs.Values) tab.View.Dispose();
+        if (previous != null) foreach (BrowserTab tab in previous.Tabs.Values) tab.View.Dispose();
     }
 
     /// <summary>
